@@ -27,8 +27,6 @@ namespace Verse
     {
         private static readonly List<T> defs = new List<T>();
 
-        public static List<T> AllDefsListForReading => defs;
-
         public static void Add(T def)
         {
             defs.Add(def);
@@ -66,7 +64,6 @@ namespace Verse
     {
         public string name;
         public string packageId;
-        public string RootDir;
     }
 
     public static class LoadedModManager
@@ -92,7 +89,6 @@ namespace Verse
             {
                 name = about.DocumentElement["name"].InnerText,
                 packageId = about.DocumentElement["packageId"].InnerText,
-                RootDir = rootDir,
             };
 
             List<Assembly> assemblies = Directory.GetFiles(Path.Combine(rootDir, "Assemblies"), "*.dll").Select(LoadAssembly).ToList();

@@ -167,7 +167,6 @@ namespace Verse
     {
         public HediffDef def;
         public Pawn pawn;
-        public int ageTicks;
         private float severityInt;
 
         /// <summary>
@@ -199,7 +198,6 @@ namespace Verse
 
         public virtual void Tick()
         {
-            ageTicks++;
         }
 
         public virtual void PostTick()
@@ -251,7 +249,6 @@ namespace Verse
         {
             Def = def;
             amountInt = amount;
-            ArmorPenetrationInt = armorPenetration;
             Instigator = instigator;
             Weapon = weapon;
             IntendedTarget = intendedTarget;
@@ -261,8 +258,6 @@ namespace Verse
         public DamageDef Def { get; }
 
         public float Amount => amountInt;
-
-        public float ArmorPenetrationInt { get; }
 
         public Thing Instigator { get; }
 

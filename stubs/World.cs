@@ -233,8 +233,6 @@ namespace Verse
     {
         private readonly List<ThingComp> comps = new List<ThingComp>();
 
-        public List<ThingComp> AllComps => comps;
-
         public T TryGetComp<T>() where T : ThingComp => comps.OfType<T>().FirstOrDefault();
 
         public override void PostMake()
