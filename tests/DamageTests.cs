@@ -14,7 +14,7 @@ public class DamageTests
     [Theory]
     [InlineData(2, 1.5f, 0.75f)]
     [InlineData(3, 2f, 0.5f)]
-    [InlineData(8, 3f, 0.375f)]
+    [InlineData(6, 3f, 0.375f)]
     [InlineData(9, 4f, 0.2f)]
     public void EntanglementTiersPickTheFactors(int entanglement, float outgoing, float incoming)
     {
