@@ -34,7 +34,8 @@ void Tick(int ticks)
 
 Pawn wielder = Spawn(colony, 5, 5, "Yeon");
 Pawn ally = Spawn(colony, 12, 5, "Ari");
-Pawn[] hostiles = Enumerable.Range(0, 4).Select(i => Spawn(raiders, 6 + i, 6, "Raider" + i)).ToArray();
+ThingDef mech = DefDatabase<ThingDef>.GetNamed("Mech");
+Pawn[] hostiles = Enumerable.Range(0, 7).Select(i => (Pawn)GenSpawn.Spawn(PawnGenerator.GeneratePawn(mech, raiders, "Mech" + i), new IntVec3(6 + i, 0, 7), map)).ToArray();
 wielder.equipment.AddEquipment((ThingWithComps)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("SS_SpiderWebSword")));
 Tick(60);
 Console.WriteLine($"{wielder.LabelShort} wields {wielder.equipment.Primary.LabelShort}: {Hediffs(wielder)}");
@@ -44,8 +45,9 @@ Console.WriteLine("Equip a knife: " + Messages.liveMessages.Last().text);
 
 Ability cheonSal = wielder.abilities.abilities.Single();
 Console.WriteLine($"Cheon Sal on {ally.LabelShort} from {wielder.Position}: cast {cheonSal.Activate(ally, ally)}, now at {wielder.Position} facing {wielder.Rotation}");
+Console.WriteLine($"Sword-path motes: {map.spawnedThings.Count(thing => thing.def.defName == "SS_Mote_SwordPath")}");
 Tick(120);
-Console.WriteLine($"{ally.LabelShort} faded away: {ally.Destroyed}; sword-path motes thrown: {map.spawnedThings.Count(thing => thing.def.defName == "SS_Mote_SwordPath")}");
+Console.WriteLine($"{ally.LabelShort} faded away: {ally.Destroyed}");
 cheonSal.GizmoDisabled(out string reason);
 Console.WriteLine("Cheon Sal again: " + reason);
 Tick(60);
@@ -58,12 +60,11 @@ foreach (Pawn hostile in hostiles)
         float before = hostile.health.hediffSet.hediffs.OfType<Hediff_Injury>().Sum(injury => injury.Severity);
         wielder.meleeVerbs.TryGetMeleeVerb(hostile).TryStartCastOn(hostile);
         float dealt = hostile.health.hediffSet.hediffs.OfType<Hediff_Injury>().Sum(injury => injury.Severity) - before;
-        Console.WriteLine($"  hit {hostile.LabelShort} for {dealt:0.#}: {Hediffs(hostile)}{(hostile.Dead ? " - dead" : "")}");
         Tick(30);
+        map.MapUpdate();
+        int afterimages = map.spawnedThings.Count(thing => thing.def.defName == "SS_Mote_SwordScarAfterimage");
+        Console.WriteLine($"  hit {hostile.LabelShort} for {dealt:0.#}: {Hediffs(hostile)}{(hostile.Dead ? " - dead" : "")}; {Hediffs(wielder)} at {wielder.Position}; {afterimages} afterimages, {DrawnFrame.lines.Count} slash lines");
     }
 }
 
-Console.WriteLine($"{wielder.LabelShort}: {Hediffs(wielder)}; scar afterimages on the map: {map.spawnedThings.Count(thing => thing.def.defName == "SS_Mote_SwordScarAfterimage")}");
 Console.WriteLine(wielder.health.hediffSet.hediffs.First(hediff => hediff.def.defName == "SS_TornButterfly").TipStringExtra);
-map.MapUpdate();
-Console.WriteLine($"Frame: {DrawnFrame.pawns.Count} pawns drawn, {DrawnFrame.lines.Count} slash lines");
