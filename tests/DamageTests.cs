@@ -94,7 +94,8 @@ public class DamageTests
     }
 
     /// <summary>
-    /// The hit lands with the sword's special damage so that the postfix sees only the transform.
+    /// Torn Butterfly is taken away, and a wolf ally keeps it away, so the hit runs the transform
+    /// alone, without the scar and wisdom that Torn Butterfly adds.
     /// </summary>
     private static (Pawn, Pawn, Pawn[]) Strike(int scar, int wisdom, params int[] otherRaiderXs)
     {

@@ -3,6 +3,7 @@
  * the mod, and gives each test a new game with one map and pawns on it.
  */
 using System.IO;
+using System.Linq;
 using RimWorld;
 using SpiderWebSword;
 using Verse;
@@ -74,5 +75,5 @@ internal static class TestGame
         victim.TakeDamage(new DamageInfo(Def<DamageDef>(damageDef), amount, 0f, -1f, instigator, null, null, DamageInfo.SourceCategory.ThingOrUnknown, victim));
     }
 
-    public static float Injuries(Pawn pawn) => System.Linq.Enumerable.Sum(System.Linq.Enumerable.OfType<Hediff_Injury>(pawn.health.hediffSet.hediffs), injury => injury.Severity);
+    public static float Injuries(Pawn pawn) => pawn.health.hediffSet.hediffs.OfType<Hediff_Injury>().Sum(injury => injury.Severity);
 }
