@@ -5,7 +5,8 @@
  * Butterfly state through SpiderSwordUtility. The ability comp hands activation to
  * SpiderSwordCombat and uses its disabled reason both to grey out the gizmo and to refuse targets.
  * The game component runs delayed actions, fade-then-vanish timers and per-pawn cooldowns by tick
- * number, and the map component draws slash lines that fade over 120 ticks.
+ * number and saves the fades and cooldowns with the game, and the map component draws slash lines
+ * that fade over 120 ticks.
  */
 using RimWorld;
 using System;
@@ -189,10 +190,46 @@ public sealed class SpiderSwordGameComponent : GameComponent
     /// <summary>
     /// Maps a pawn's ID to the absolute tick at which its cooldown ends.
     /// </summary>
-    private readonly Dictionary<int, int> cheonSalCooldownUntil = new Dictionary<int, int>();
+    private Dictionary<int, int> cheonSalCooldownUntil = new Dictionary<int, int>();
+    /// <summary>
+    /// The fades as three parallel lists, filled only while saving and loading.
+    /// </summary>
+    private List<Pawn> fadePawns;
+    private List<int> fadeStartTicks;
+    private List<int> fadeDurations;
 
     public SpiderSwordGameComponent(Game game)
     {
+    }
+
+    public override void ExposeData()
+    {
+        base.ExposeData();
+        if (Scribe.mode == LoadSaveMode.Saving)
+        {
+            fadePawns = fades.Values.Select(entry => entry.Pawn).ToList();
+            fadeStartTicks = fades.Values.Select(entry => entry.StartTick).ToList();
+            fadeDurations = fades.Values.Select(entry => entry.Duration).ToList();
+        }
+
+        Scribe_Collections.Look(ref cheonSalCooldownUntil, "cheonSalCooldownUntil", LookMode.Value, LookMode.Value);
+        Scribe_Collections.Look(ref fadePawns, "fadePawns", LookMode.Reference);
+        Scribe_Collections.Look(ref fadeStartTicks, "fadeStartTicks", LookMode.Value);
+        Scribe_Collections.Look(ref fadeDurations, "fadeDurations", LookMode.Value);
+        if (Scribe.mode == LoadSaveMode.PostLoadInit)
+        {
+            // A save made without these elements loads with no cooldowns and no fades.
+            cheonSalCooldownUntil ??= new Dictionary<int, int>();
+            fades.Clear();
+            for (int i = 0; i < (fadePawns?.Count ?? 0); i++)
+            {
+                // A pawn that is no longer on any map loads as null and is skipped.
+                if (fadePawns[i] != null)
+                {
+                    fades[fadePawns[i].thingIDNumber] = new FadeEntry(fadePawns[i], fadeStartTicks[i], fadeDurations[i]);
+                }
+            }
+        }
     }
 
     public void Schedule(int delayTicks, System.Action action)

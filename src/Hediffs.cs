@@ -236,8 +236,9 @@ public sealed class Hediff_TornButterfly : HediffWithComps
             return;
         }
 
-        // Pawns without a stun handler are skipped quietly.
-        targetPawn.TryGetComp<CompStunnable>()?.StunHandler?.StopStun();
+        // An ordinary pawn keeps its stun handler in its stance tracker; a pawn without either
+        // handler is skipped quietly.
+        (targetPawn.stances?.stunner ?? targetPawn.TryGetComp<CompStunnable>()?.StunHandler)?.StopStun();
     }
 
     private void RemoveInjuries(int count)

@@ -234,6 +234,15 @@ namespace Verse
         Inactive,
         Saving,
         LoadingVars,
+        ResolvingCrossRefs,
+        PostLoadInit,
+    }
+
+    public enum LookMode
+    {
+        Undefined,
+        Value,
+        Reference,
     }
 
     public interface IExposable
@@ -262,15 +271,22 @@ namespace Verse
             XmlDocument doc = new XmlDocument();
             doc.Load(path);
             curParent = doc.DocumentElement;
-            Run(LoadSaveMode.LoadingVars, exposable);
+            Run(LoadSaveMode.LoadingVars, exposable, LoadSaveMode.ResolvingCrossRefs, LoadSaveMode.PostLoadInit);
         }
 
-        private static void Run(LoadSaveMode runMode, IExposable exposable)
+        /// <summary>
+        /// Loading passes over the same file three times: values, then references, then the
+        /// exposable's own set-up.
+        /// </summary>
+        private static void Run(LoadSaveMode runMode, IExposable exposable, params LoadSaveMode[] laterModes)
         {
-            mode = runMode;
             try
             {
-                exposable.ExposeData();
+                foreach (LoadSaveMode passMode in laterModes.Prepend(runMode))
+                {
+                    mode = passMode;
+                    exposable.ExposeData();
+                }
             }
             finally
             {
@@ -298,6 +314,61 @@ namespace Verse
                 XmlElement element = Scribe.curParent[label];
                 value = element == null ? defaultValue : (T)Convert.ChangeType(element.InnerText, typeof(T), CultureInfo.InvariantCulture);
             }
+        }
+    }
+
+    /// <summary>
+    /// Saves lists and dictionaries as li elements. A reference is saved as the thing's ThingID
+    /// and found again among the things spawned on the current game's maps.
+    /// </summary>
+    public static class Scribe_Collections
+    {
+        public static void Look<T>(ref List<T> list, string label, LookMode lookMode = LookMode.Undefined)
+        {
+            if (Scribe.mode == LoadSaveMode.Saving)
+            {
+                XmlElement element = (XmlElement)Scribe.curParent.AppendChild(Scribe.curParent.OwnerDocument.CreateElement(label));
+                list.ForEach(item => AddItem(element, "li", lookMode == LookMode.Reference ? ((Thing)(object)item)?.ThingID : item));
+            }
+            else if (Scribe.mode == (lookMode == LookMode.Reference ? LoadSaveMode.ResolvingCrossRefs : LoadSaveMode.LoadingVars))
+            {
+                list = Scribe.curParent[label]?.ChildNodes.OfType<XmlElement>()
+                    .Select(li => lookMode == LookMode.Reference ? (T)(object)FindThing(li.InnerText) : ReadItem<T>(li))
+                    .ToList();
+            }
+        }
+
+        public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode = LookMode.Undefined, LookMode valueLookMode = LookMode.Undefined)
+        {
+            if (Scribe.mode == LoadSaveMode.Saving)
+            {
+                XmlElement element = (XmlElement)Scribe.curParent.AppendChild(Scribe.curParent.OwnerDocument.CreateElement(label));
+                foreach (KeyValuePair<K, V> pair in dict)
+                {
+                    XmlElement li = AddItem(element, "li", null);
+                    AddItem(li, "key", pair.Key);
+                    AddItem(li, "value", pair.Value);
+                }
+            }
+            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                dict = Scribe.curParent[label]?.ChildNodes.OfType<XmlElement>()
+                    .ToDictionary(li => ReadItem<K>(li["key"]), li => ReadItem<V>(li["value"]));
+            }
+        }
+
+        private static XmlElement AddItem(XmlElement parent, string name, object value)
+        {
+            XmlElement element = (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name));
+            element.InnerText = Convert.ToString(value, CultureInfo.InvariantCulture);
+            return element;
+        }
+
+        private static T ReadItem<T>(XmlElement element) => (T)Convert.ChangeType(element.InnerText, typeof(T), CultureInfo.InvariantCulture);
+
+        private static Thing FindThing(string thingID)
+        {
+            return Current.Game.Maps.SelectMany(map => map.spawnedThings).FirstOrDefault(thing => thing.ThingID == thingID);
         }
     }
 }

@@ -520,11 +520,13 @@ namespace Verse
     {
         public Pawn pawn;
         public Stance curStance = new Stance_Mobile();
+        public StunHandler stunner;
         private int staggerUntilTick;
 
         public Pawn_StanceTracker(Pawn pawn)
         {
             this.pawn = pawn;
+            stunner = new StunHandler(pawn);
         }
 
         public bool Staggered => staggerUntilTick > Find.TickManager.TicksGame;
@@ -543,6 +545,7 @@ namespace Verse
 
         public void StanceTrackerTick()
         {
+            stunner.StunHandlerTick();
             curStance.StanceTick();
         }
 

@@ -466,9 +466,13 @@ namespace Verse
         }
     }
 
-    public abstract class GameComponent
+    public abstract class GameComponent : IExposable
     {
         public virtual void GameComponentTick()
+        {
+        }
+
+        public virtual void ExposeData()
         {
         }
     }

@@ -1,7 +1,8 @@
 /*
  * Jobs 10, 11 and 12: melee verbs with the sword, the game component's schedule, cooldowns and
- * fading, and the map component's slash lines, read off a drawn frame.
+ * fading, kept across a save and load, and the map component's slash lines, read off a drawn frame.
  */
+using System.IO;
 using System.Linq;
 using Verse;
 using Xunit;
@@ -38,6 +39,24 @@ public class FrameTests
         Assert.Equal(6, comp.CheonSalCooldownTicksRemaining(pawn));
         TestGame.Tick(20);
         Assert.Equal(0, comp.CheonSalCooldownTicksRemaining(pawn));
+    }
+
+    [Fact]
+    public void CooldownAndFadeSurviveSaveAndLoad()
+    {
+        Map map = TestGame.NewMap();
+        Pawn fading = TestGame.Spawn(map, TestGame.Colony, 3, 3);
+        SpiderSwordGameComponent comp = SpiderSwordUtility.GameComp();
+        comp.StartCheonSalCooldown(fading, 100);
+        comp.StartFadeAndRemove(fading, 10);
+        string path = Path.GetTempFileName();
+        Scribe.SaveToFile(path, comp);
+        SpiderSwordGameComponent loaded = new SpiderSwordGameComponent(Current.Game);
+        Current.Game.components[Current.Game.components.IndexOf(comp)] = loaded;
+        Scribe.LoadFromFile(path, loaded);
+        Assert.Equal(100, loaded.CheonSalCooldownTicksRemaining(fading));
+        TestGame.Tick(10);
+        Assert.True(fading.Destroyed);
     }
 
     [Fact]

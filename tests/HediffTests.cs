@@ -77,19 +77,19 @@ public class HediffTests
         Pawn holder = TestGame.Spawn(map, TestGame.Colony, 10, 1);
         Pawn plain = TestGame.Spawn(map, TestGame.Colony, 10, 3);
         IntVec3 mud = new IntVec3(10, 0, 2);
-        StunHandler stun = holder.TryGetComp<CompStunnable>().StunHandler;
+        StunHandler stun = holder.stances.stunner;
         stun.StunFor(100, null);
         SpiderSwordUtility.SetStack(holder, SS_DefOf.SS_TornButterfly, 5);
         Assert.False(stun.Stunned);
 
         foreach (Pawn pawn in new[] { holder, plain })
         {
-            pawn.TryGetComp<CompStunnable>().StunHandler.StunFor(100, null);
+            pawn.stances.stunner.StunFor(100, null);
             pawn.stances.StaggerFor(100);
             FireUtility.TryAttachFire(pawn, 1f);
         }
 
-        Assert.Equal(new[] { false, true }, new[] { holder, plain }.Select(pawn => pawn.TryGetComp<CompStunnable>().StunHandler.Stunned));
+        Assert.Equal(new[] { false, true }, new[] { holder, plain }.Select(pawn => pawn.stances.stunner.Stunned));
         Assert.Equal(new[] { false, true }, new[] { holder, plain }.Select(pawn => pawn.stances.Staggered));
         Assert.Equal(new[] { false, true }, new[] { holder, plain }.Select(pawn => pawn.IsBurning()));
         Assert.Equal(13f, holder.pather.CostToMoveIntoCell(mud));
