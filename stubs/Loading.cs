@@ -262,7 +262,7 @@ namespace Verse
         {
             XmlDocument doc = new XmlDocument();
             curParent = (XmlElement)doc.AppendChild(doc.CreateElement("savegame"));
-            Run(LoadSaveMode.Saving, exposable);
+            Run(exposable, LoadSaveMode.Saving);
             doc.Save(path);
         }
 
@@ -271,18 +271,18 @@ namespace Verse
             XmlDocument doc = new XmlDocument();
             doc.Load(path);
             curParent = doc.DocumentElement;
-            Run(LoadSaveMode.LoadingVars, exposable, LoadSaveMode.ResolvingCrossRefs, LoadSaveMode.PostLoadInit);
+            Run(exposable, LoadSaveMode.LoadingVars, LoadSaveMode.ResolvingCrossRefs, LoadSaveMode.PostLoadInit);
         }
 
         /// <summary>
-        /// Loading passes over the same file three times: values, then references, then the
-        /// exposable's own set-up.
+        /// Calls ExposeData once for each pass mode. Saving takes one pass; loading takes three over
+        /// the same file: values, then references, then the exposable's own set-up.
         /// </summary>
-        private static void Run(LoadSaveMode runMode, IExposable exposable, params LoadSaveMode[] laterModes)
+        private static void Run(IExposable exposable, params LoadSaveMode[] passModes)
         {
             try
             {
-                foreach (LoadSaveMode passMode in laterModes.Prepend(runMode))
+                foreach (LoadSaveMode passMode in passModes)
                 {
                     mode = passMode;
                     exposable.ExposeData();
@@ -294,6 +294,15 @@ namespace Verse
                 curParent = null;
             }
         }
+
+        internal static XmlElement AddElement(XmlElement parent, string name, object value)
+        {
+            XmlElement element = (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name));
+            element.InnerText = Convert.ToString(value, CultureInfo.InvariantCulture);
+            return element;
+        }
+
+        internal static T ReadValue<T>(XmlElement element) => (T)Convert.ChangeType(element.InnerText, typeof(T), CultureInfo.InvariantCulture);
     }
 
     public static class Scribe_Values
@@ -305,14 +314,12 @@ namespace Verse
         {
             if (Scribe.mode == LoadSaveMode.Saving && !Equals(value, defaultValue))
             {
-                XmlElement element = Scribe.curParent.OwnerDocument.CreateElement(label);
-                element.InnerText = Convert.ToString(value, CultureInfo.InvariantCulture);
-                Scribe.curParent.AppendChild(element);
+                Scribe.AddElement(Scribe.curParent, label, value);
             }
             else if (Scribe.mode == LoadSaveMode.LoadingVars)
             {
                 XmlElement element = Scribe.curParent[label];
-                value = element == null ? defaultValue : (T)Convert.ChangeType(element.InnerText, typeof(T), CultureInfo.InvariantCulture);
+                value = element == null ? defaultValue : Scribe.ReadValue<T>(element);
             }
         }
     }
@@ -327,13 +334,13 @@ namespace Verse
         {
             if (Scribe.mode == LoadSaveMode.Saving)
             {
-                XmlElement element = (XmlElement)Scribe.curParent.AppendChild(Scribe.curParent.OwnerDocument.CreateElement(label));
-                list.ForEach(item => AddItem(element, "li", lookMode == LookMode.Reference ? ((Thing)(object)item)?.ThingID : item));
+                XmlElement element = Scribe.AddElement(Scribe.curParent, label, null);
+                list.ForEach(item => Scribe.AddElement(element, "li", lookMode == LookMode.Reference ? ((Thing)(object)item)?.ThingID : item));
             }
             else if (Scribe.mode == (lookMode == LookMode.Reference ? LoadSaveMode.ResolvingCrossRefs : LoadSaveMode.LoadingVars))
             {
                 list = Scribe.curParent[label]?.ChildNodes.OfType<XmlElement>()
-                    .Select(li => lookMode == LookMode.Reference ? (T)(object)FindThing(li.InnerText) : ReadItem<T>(li))
+                    .Select(li => lookMode == LookMode.Reference ? (T)(object)FindThing(li.InnerText) : Scribe.ReadValue<T>(li))
                     .ToList();
             }
         }
@@ -342,29 +349,20 @@ namespace Verse
         {
             if (Scribe.mode == LoadSaveMode.Saving)
             {
-                XmlElement element = (XmlElement)Scribe.curParent.AppendChild(Scribe.curParent.OwnerDocument.CreateElement(label));
+                XmlElement element = Scribe.AddElement(Scribe.curParent, label, null);
                 foreach (KeyValuePair<K, V> pair in dict)
                 {
-                    XmlElement li = AddItem(element, "li", null);
-                    AddItem(li, "key", pair.Key);
-                    AddItem(li, "value", pair.Value);
+                    XmlElement li = Scribe.AddElement(element, "li", null);
+                    Scribe.AddElement(li, "key", pair.Key);
+                    Scribe.AddElement(li, "value", pair.Value);
                 }
             }
             else if (Scribe.mode == LoadSaveMode.LoadingVars)
             {
                 dict = Scribe.curParent[label]?.ChildNodes.OfType<XmlElement>()
-                    .ToDictionary(li => ReadItem<K>(li["key"]), li => ReadItem<V>(li["value"]));
+                    .ToDictionary(li => Scribe.ReadValue<K>(li["key"]), li => Scribe.ReadValue<V>(li["value"]));
             }
         }
-
-        private static XmlElement AddItem(XmlElement parent, string name, object value)
-        {
-            XmlElement element = (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name));
-            element.InnerText = Convert.ToString(value, CultureInfo.InvariantCulture);
-            return element;
-        }
-
-        private static T ReadItem<T>(XmlElement element) => (T)Convert.ChangeType(element.InnerText, typeof(T), CultureInfo.InvariantCulture);
 
         private static Thing FindThing(string thingID)
         {
