@@ -123,8 +123,8 @@ namespace SpiderWebSword
             }
 
             // Each hit adds 3 scar when entanglement is at 9 or more, and 2 otherwise.
-            int linkValue = SpiderSwordUtility.Stack(attacker, SS_DefOf.SS_Entanglement) >= 9 ? 3 : 2;
-            AddSwordScarAndWisdom(attacker, victim, linkValue, true);
+            int scarValue = SpiderSwordUtility.Stack(attacker, SS_DefOf.SS_Entanglement) >= 9 ? 3 : 2;
+            AddSwordScarAndWisdom(attacker, victim, scarValue, true);
 
             // Entanglement divided by three gives the number of jumps, capped at 3. For example,
             // entanglement 7 gives 2 jumps at 30 and 60 ticks, and entanglement 9 gives 3 jumps at
@@ -278,7 +278,7 @@ namespace SpiderWebSword
 
             SpiderSwordUtility.GameComp().Schedule(12 * targets.Count + 60, delegate
             {
-                bool killed = false;
+                bool damageDealt = false;
                 foreach (Pawn target in targets)
                 {
                     if (target.Destroyed || target.Dead)
@@ -291,15 +291,13 @@ namespace SpiderWebSword
                         DamageWorker.DamageResult result = ApplyDirectDamage(attacker, target, 50f, SS_DefOf.SS_SpaceSlashDamage, true);
                         if (result.totalDamageDealt > 0f)
                         {
-                            // The flag is set by any hit that deals damage, not only by a hit that
-                            // kills.
-                            killed = true;
+                            damageDealt = true;
                             SpiderSwordUtility.ThrowSwordPath(attacker, target);
                         }
                     }
                 }
 
-                if (killed)
+                if (damageDealt)
                 {
                     // Wisdom 70 is the exact value that, together with scar 50 on a victim,
                     // selects SpaceSlashLink on a later hit.
