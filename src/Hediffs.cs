@@ -230,15 +230,14 @@ public sealed class Hediff_TornButterfly : HediffWithComps
 
     private void StopCurrentStun()
     {
-        Pawn targetPawn = pawn;
-        if (targetPawn == null)
+        if (pawn == null)
         {
             return;
         }
 
         // An ordinary pawn keeps its stun handler in its stance tracker; a pawn without either
         // handler is skipped quietly.
-        (targetPawn.stances?.stunner ?? targetPawn.TryGetComp<CompStunnable>()?.StunHandler)?.StopStun();
+        (pawn.stances?.stunner ?? pawn.TryGetComp<CompStunnable>()?.StunHandler)?.StopStun();
     }
 
     private void RemoveInjuries(int count)

@@ -132,27 +132,26 @@ namespace SpiderWebSword
             int extraJumps = Mathf.Clamp(SpiderSwordUtility.Stack(attacker, SS_DefOf.SS_Entanglement) / 3, 0, 3);
             for (int i = 0; i < extraJumps; i++)
             {
-                // The scheduled closure captures these locals, so each jump repeats the damage
+                // The scheduled closure captures this local, so each jump repeats the damage
                 // actually dealt by the triggering hit against the same victim.
-                Pawn savedVictim = victim;
                 float damage = result.totalDamageDealt;
                 SpiderSwordUtility.GameComp().Schedule(30 * (i + 1), delegate
                 {
                     // Jumps fire later, so either pawn may have died or been destroyed in the
                     // meantime.
-                    if (attacker.Destroyed || savedVictim.Destroyed || attacker.Dead || savedVictim.Dead)
+                    if (attacker.Destroyed || victim.Destroyed || attacker.Dead || victim.Dead)
                     {
                         return;
                     }
 
-                    DamageWorker.DamageResult jumpResult = ApplyDirectDamage(attacker, savedVictim, damage, SS_DefOf.SS_LinkDamage, true);
+                    DamageWorker.DamageResult jumpResult = ApplyDirectDamage(attacker, victim, damage, SS_DefOf.SS_LinkDamage, true);
                     if (jumpResult.totalDamageDealt > 0f)
                     {
-                        SpiderSwordUtility.ThrowSwordPath(attacker, savedVictim);
+                        SpiderSwordUtility.ThrowSwordPath(attacker, victim);
                         // Entanglement is read again when the jump fires, so the scar amount
                         // reflects the stack at that tick, not at scheduling time.
                         int jumpScarValue = SpiderSwordUtility.Stack(attacker, SS_DefOf.SS_Entanglement) >= 9 ? 3 : 2;
-                        AddSwordScarAndWisdom(attacker, savedVictim, jumpScarValue, true);
+                        AddSwordScarAndWisdom(attacker, victim, jumpScarValue, true);
                     }
                 });
             }
@@ -333,7 +332,6 @@ namespace SpiderWebSword
                         continue;
                     }
 
-                    bool aliveBeforeHits = !target.Dead;
                     // Ten 350-point armor-ignoring hits on each target still standing.
                     for (int i = 0; i < 10; i++)
                     {
@@ -344,7 +342,7 @@ namespace SpiderWebSword
                         }
                     }
 
-                    if (aliveBeforeHits && target.Dead)
+                    if (target.Dead)
                     {
                         killCount++;
                     }
